@@ -1,0 +1,13 @@
+using com.torvinex.network.proto;
+
+namespace com.torvinex.network
+{
+    /**
+     * If implemented, each request and response will be written to the stream
+     */
+    public interface INetworkLoggable
+    {
+        void LogNetwork(string message);
+        void LogNetworkError(string message);
+    }
+}

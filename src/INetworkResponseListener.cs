@@ -1,0 +1,10 @@
+using com.torvinex.network.proto;
+
+namespace com.torvinex.network
+{
+    public interface INetworkResponseListener
+    {
+        void OnNetworkResponse(NetworkResponse response);
+        int TimeoutMilliseconds { get; }
+    }
+}

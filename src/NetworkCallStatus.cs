@@ -1,0 +1,10 @@
+namespace com.torvinex.network
+{
+    public enum NetworkCallStatus
+    {
+        Queued,
+        Sent,
+        Received,
+        Cancelled,
+    }
+}
