@@ -151,7 +151,10 @@ namespace com.torvinex.network
             }
             try
             {
-                Logger.LogNetwork("sending " + payload.Length);
+                if (Logger != null)
+                {
+                    Logger.LogNetwork("sending " + payload.Length);
+                }
                 LastSendTime = DateTime.Now;
                 stream.BeginWrite(payload, 0, payload.Length, (result) =>
                 {
@@ -217,13 +220,19 @@ namespace com.torvinex.network
                                     }
                                     else
                                     {
-                                        Logger.LogNetwork("Tls failed " + streamResult.AsyncState);
+                                        if (Logger != null)
+                                        {
+                                            Logger.LogNetwork("Tls failed " + streamResult.AsyncState);
+                                        }
                                         OnError();
                                     }
                                 }
                                 catch (Exception e)
                                 {
-                                    Logger.LogNetwork("Tls failed2 " + e.StackTrace);
+                                    if (Logger != null)
+                                    {
+                                        Logger.LogNetwork("Tls failed2 " + e.StackTrace);
+                                    }
                                     OnError(e);
                                 }
 

@@ -1,6 +1,7 @@
 // Stand-in for the game's gateway server (not the real one): listens on 127.0.0.1, reads the
 // client's frames and answers each call with its own payload, gzip-compressed when the call allows it.
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Security;
@@ -23,6 +24,9 @@ namespace GatewayStandIn
 
         // Speaks TLS with this certificate when it is set.
         public X509Certificate2 Certificate;
+
+        // Every call received, in order.
+        public readonly ConcurrentQueue<ClientServerMessageHeader> Calls = new ConcurrentQueue<ClientServerMessageHeader>();
 
         // What is done with each call: the connection's stream and number (from 1), the call's header and payload.
         public Action<Stream, int, ClientServerMessageHeader, byte[]> OnCall = Echo;
@@ -76,6 +80,7 @@ namespace GatewayStandIn
                     int headerSize = NetworkUtils.byteArrayToInt(frame[..4]);
                     var header = headers.Parse<ClientServerMessageHeader>(frame[4..(4 + headerSize)]);
                     byte[] payload = frame[(4 + headerSize)..];
+                    Calls.Enqueue(header);
                     Console.WriteLine("call " + header.service + " token " + header.tokenid + " payload " + payload.Length + " bytes");
                     OnCall(stream, connection, header, payload);
                 }
