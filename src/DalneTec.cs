@@ -320,8 +320,8 @@ namespace com.torvinex.network
             {
                 currentCall.ResetStatus();
                 outbound.Insert(0, currentCall);
-                currentCall = null;
             }
+            currentCall = null;
         }
 
         private void HandleSendingTask()

@@ -18,6 +18,12 @@ public abstract class NetworkTest : IDisposable
     protected readonly Recorder recorder = new Recorder();
     readonly List<DalneTec> networks = new List<DalneTec>();
 
+    static NetworkTest()
+    {
+        // The test runner blocks thread-pool threads that the connection's read callbacks need.
+        ThreadPool.SetMinThreads(16, 16);
+    }
+
     protected NetworkConfiguration Config()
     {
         var config = new NetworkConfiguration();

@@ -8,7 +8,6 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
-using System.Threading.Tasks;
 using com.torvinex.network;
 using com.torvinex.network.proto;
 using ICSharpCode.SharpZipLib.GZip;
@@ -35,7 +34,7 @@ namespace GatewayStandIn
         {
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
-            Task.Run(AcceptLoop);
+            new Thread(AcceptLoop) { IsBackground = true }.Start();
         }
 
         public int Port
@@ -43,21 +42,21 @@ namespace GatewayStandIn
             get { return ((IPEndPoint)listener.LocalEndpoint).Port; }
         }
 
-        async Task AcceptLoop()
+        void AcceptLoop()
         {
             while (true)
             {
                 TcpClient client;
                 try
                 {
-                    client = await listener.AcceptTcpClientAsync();
+                    client = listener.AcceptTcpClient();
                 }
                 catch (Exception)
                 {
                     return; // stopped
                 }
                 int connection = Interlocked.Increment(ref connections);
-                _ = Task.Run(() => Serve(client, connection));
+                new Thread(() => Serve(client, connection)) { IsBackground = true }.Start();
             }
         }
 
