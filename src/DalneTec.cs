@@ -226,7 +226,8 @@ namespace com.torvinex.network
                     yield return null;
                 } while (State != NetworkState.NotConnected);
 
-                // oops... Lost connection.
+                // oops... Lost connection. Requeue the call in flight and take the connection's error.
+                CloseForRetry();
                 if (string.IsNullOrEmpty(errorMessage))
                 {
                     Log("Disconnected: " + errorType);
@@ -235,6 +236,7 @@ namespace com.torvinex.network
                 {
                     Log("Disconnected: " + errorMessage);
                     errorType = NetworkErrorType.DISCONNECT;
+                    errorMessage = null;
                 }
 
                 // waits for some time and retries

@@ -293,11 +293,11 @@ namespace com.torvinex.network
             }
         }
 
-        void ReadMessageHeader()
+        void ReadMessageHeader(byte[] buffer = null, int bytesRead = 0)
         {
-            byte[] buffer = new byte[FRAME_LENGTH_SIZE];
+            buffer = buffer ?? new byte[FRAME_LENGTH_SIZE];
 
-            stream.BeginRead(buffer, 0, FRAME_LENGTH_SIZE, (result) =>
+            stream.BeginRead(buffer, bytesRead, FRAME_LENGTH_SIZE - bytesRead, (result) =>
             {
                 // ignore when disconnected,                    
                 if (State != NetworkState.Connected)
@@ -323,6 +323,12 @@ namespace com.torvinex.network
                     return;
                 }
                 BumpLastActivityTime();
+                bytesRead += read;
+                if (bytesRead < FRAME_LENGTH_SIZE)
+                {
+                    ReadMessageHeader(buffer, bytesRead);
+                    return;
+                }
                 int frameSize = NetworkUtils.byteArrayToInt(buffer);
                 ReadMessageBodyRecursive(new byte[frameSize], 0);
             }, null);

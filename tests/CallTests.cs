@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -28,6 +29,25 @@ public class CallTests : NetworkTest
         Assert.True(RunUntil(() => recorder.responses.Count == 1));
         Assert.True(info.LastSendTime > sentBefore);
         Assert.Equal(1, recorder.connected);
+    }
+
+    [Fact]
+    public void ReplyWhoseLengthComesInPiecesIsRead()
+    {
+        gateway.OnCall = (stream, connection, call, payload) =>
+        {
+            var reply = new MemoryStream();
+            Gateway.Echo(reply, connection, call, payload);
+            byte[] frame = reply.ToArray();
+            stream.Write(frame, 0, 2);
+            Thread.Sleep(100);
+            stream.Write(frame, 2, frame.Length - 2);
+        };
+        var network = Connect(Config());
+        network.Send(Call("shop"), Bytes("apples"), recorder);
+
+        Assert.True(RunUntil(() => recorder.responses.Count == 1));
+        Assert.Equal("apples", Text(recorder.responses[0]));
     }
 
     [Fact]

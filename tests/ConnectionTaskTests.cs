@@ -52,10 +52,12 @@ public class ConnectionTaskTests : NetworkTest
         };
         var config = Config();
         config.responseTimeout = 300;
+        config.retryCount = 1;
         var network = Connect(config);
         network.Send(Call("a"), Bytes("x"), recorder);
 
         Assert.True(RunUntil(() => recorder.responses.Count == 1));
+        Assert.Empty(recorder.fatal);
         Assert.Equal(2, gateway.Calls.Count);
         Assert.Equal(0, network.NumberOfRequestsInQueue);
     }
