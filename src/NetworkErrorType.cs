@@ -1,0 +1,10 @@
+namespace com.torvinex.network
+{
+    public enum NetworkErrorType
+    {
+        UNKNOWN,
+        DISCONNECT,
+        TIMEOUT,
+        DECODE,
+    }
+}
