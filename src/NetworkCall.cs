@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using com.torvinex.network.proto;
 using ProtoBuf;
 using ProtoBuf.Meta;
@@ -9,11 +8,6 @@ namespace com.torvinex.network
 {
     class NetworkCall : INetworkCall
     {
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        NetworkCallStatus _status;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        DateTime _expiry;
-
         private byte[] payload;
         private ClientServerMessageHeader header;
         private INetworkResponseListener responseListener;
@@ -30,17 +24,9 @@ namespace com.torvinex.network
             this.network = network;
             this.uid = uid;
         }
-        public NetworkCallStatus Status
-        {
-            get { return _status; }
-            private set { _status = value; }
-        }
+        public NetworkCallStatus Status { get; private set; }
 
-        public DateTime ExpiryTime
-        {
-            get { return _expiry; }
-            private set { _expiry = value; }
-        }
+        public DateTime ExpiryTime { get; private set; }
 
         public byte[] PrepareToSend(int defaultTimeOutMs)
         {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Net.Sockets;
 using System.IO;
 using System.IO.Compression;
@@ -11,12 +10,6 @@ namespace com.torvinex.network
     class NetworkConnection : ConnectionInfo
     {
         public NetworkState state;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        DateTime _lastActivityUtcTime;
-
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        string _errorMessage;
-
         public INetworkLoggable Logger;
 
         public const int FRAME_LENGTH_SIZE = 4;
@@ -30,12 +23,6 @@ namespace com.torvinex.network
         private System.IO.Stream stream;
 
         bool used;
-
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        DateTime _lastSendTime;
-
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        DateTime _lastReceiveTime;
 
         public Action<NetworkState> OnStateChange;
 
@@ -56,29 +43,13 @@ namespace com.torvinex.network
                 OnStateChange?.Invoke(value);
             }
         }
-        public DateTime LastActivityUtcTime
-        {
-            get { return _lastActivityUtcTime; }
-            private set { _lastActivityUtcTime = value; }
-        }
+        public DateTime LastActivityUtcTime { get; private set; }
 
-        public string ErrorMessage
-        {
-            get { return _errorMessage; }
-            private set { _errorMessage = value; }
-        }
+        public string ErrorMessage { get; private set; }
 
-        public DateTime LastSendTime
-        {
-            get { return _lastSendTime; }
-            private set { _lastSendTime = value; }
-        }
+        public DateTime LastSendTime { get; private set; }
 
-        public DateTime LastReceiveTime
-        {
-            get { return _lastReceiveTime; }
-            private set { _lastReceiveTime = value; }
-        }
+        public DateTime LastReceiveTime { get; private set; }
 
         private Queue<byte[]> ReceivedQueue = new Queue<byte[]>();
 
