@@ -1,8 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using com.torvinex.network;
-using ICSharpCode.SharpZipLib.Zip;
 using UnityEngine;
 using com.torvinex.network.proto;
 

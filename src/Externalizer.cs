@@ -1,6 +1,3 @@
-using com.torvinex.network;
-using ProtoBuf.Meta;
-
 namespace com.torvinex.network
 {
     public abstract class Externalizer

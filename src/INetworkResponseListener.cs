@@ -1,5 +1,3 @@
-using com.torvinex.network.proto;
-
 namespace com.torvinex.network
 {
     public interface INetworkResponseListener

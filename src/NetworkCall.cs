@@ -1,8 +1,5 @@
 using System;
 using com.torvinex.network.proto;
-using ProtoBuf;
-using ProtoBuf.Meta;
-using UnityEngine;
 
 namespace com.torvinex.network
 {

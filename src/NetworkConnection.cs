@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
-using System.IO;
-using System.IO.Compression;
-using ICSharpCode.SharpZipLib.GZip;
 
 namespace com.torvinex.network
 {

@@ -1,6 +1,5 @@
 using ICSharpCode.SharpZipLib.GZip;
 using System.IO;
-using ProtoBuf.Meta;
 
 namespace com.torvinex.network
 {

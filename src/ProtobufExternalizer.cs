@@ -1,4 +1,3 @@
-using ProtoBuf;
 using System.IO;
 
 namespace com.torvinex.network
